@@ -66,7 +66,7 @@ namespace FENLERIO
 
     public enum RecordMode
     {
-        Finite =0x0, 
+        FiniteLength =0x0, 
         Infinite =0x1, 
     }
 
@@ -80,6 +80,31 @@ namespace FENLERIO
         Finite = 0x0,
         Continuous =0x1,
         Record=0x2,
+    }
+
+    /// <summary>
+    /// 触发源：Immediate为软件触发（MCM_AI_TRGSRC_SOFT），DIN0为DIO0（MCM_AI_TRGSRC_DIO0）。
+    /// </summary>
+    internal enum AITriCfgSource
+    {
+        Immediate = 0,
+        DIN0 = 5,
+    }
+
+    /// <summary>
+    /// 转换时钟源，作为wConvSrc传入（MCM_AI_CONVSRC_INT）。
+    /// </summary>
+    internal enum AITriStartSource
+    {
+        Immediate = 0,
+    }
+
+    /// <summary>
+    /// 触发模式，作为wTrigMode传入（MCM_AI_TRGMOD_POST）。
+    /// </summary>
+    internal enum AITriStopSource
+    {
+        Immediate = 0,
     }
 
     /// <summary>
