@@ -956,12 +956,6 @@ namespace FENLERIO
             short status = MCM204Import.MCM_AI_204_Chan_Config(_devHandle.CardID, channels[0], channels[1], channels[2], channels[3]);
             DriverUtil.CheckApiResult("MCM_AI_204_Chan_Config", status);
 
-            // With an immediate trigger, the trigger configuration call is skipped entirely.
-            if (Trigger.Type == AITriggerType.Immediate)
-            {
-                return;
-            }
-
             ushort trigConfigs = 0;
             double level = 0;
             switch (Trigger.Type)
@@ -1152,9 +1146,8 @@ namespace FENLERIO
             {
                 return;
             }
-            // The backing field is written directly, so _waitUntilDoneEvent is not set here. It is
-            // set only through the TaskDone property.
-            this._taskDone = true;
+            // Set through the TaskDone property, so a WaitUntilDone in another thread is woken.
+            this.TaskDone = true;
             if (Mode == AIMode.Record)
             {
                 if (this._thdWriteDataFile.IsAlive)
@@ -1470,9 +1463,8 @@ namespace FENLERIO
 
         int CreateRecordFile()
         {
-            // OpenOrCreate does not truncate, so an existing longer file keeps its trailing bytes
-            // past what this run writes.
-            _fs = new FileStream(this.Record.FilePath, FileMode.OpenOrCreate);
+            // Create truncates an existing file, so it holds this run only.
+            _fs = new FileStream(this.Record.FilePath, FileMode.Create);
             _wt = new BinaryWriter(_fs);
 
             return 0;
