@@ -1280,9 +1280,11 @@ namespace FENLERIO
 
         private void ActivateWaitEvents()
         {
-            // The count is read again on each pass. Requeued waiters go to the back, so each
+            // The count is read once at entry. Requeued waiters go to the back, so each
             // waiter present at entry is checked once per call, and unmet ones keep their order.
-            for (int i = 0; i < EventQueue.Count; i++)
+            // The queue's lock is the one EnqueueWait takes, as several threads call this.
+            lock (EventQueue)
+            for (int i = 0, count = EventQueue.Count; i < count; i++)
             {
                 var waitAI = EventQueue.Dequeue();
                 if (waitAI == null || !waitAI.IsEnabled)
