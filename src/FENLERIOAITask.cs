@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -1118,6 +1119,9 @@ namespace FENLERIO
         /// <summary>
         /// 取消本次AI任务。
         /// </summary>
+        // Synchronized: a Stop that meets another in progress, such as the one a worker thread
+        // starts when a finite task or record ends, returns only once the task has stopped.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Stop()
         {
             lock (this)
