@@ -15,6 +15,18 @@ namespace FENLERIO.Tests
             return Assert.Throws<JYDriverException>(call).ErrorCode;
         }
 
+        /// <summary>
+        /// A continuous task on AI0 (±10 V) at 1000 Hz.
+        /// </summary>
+        private static FENLERIOAITask ContinuousTask()
+        {
+            var task = new FENLERIOAITask("localhost");
+            task.AddChannel(0, -10, 10);
+            task.SampleRate = 1000;
+            task.Mode = AIMode.Continuous;
+            return task;
+        }
+
         [Fact]
         public void ChannelSetupNormalizesRangesAndRates()
         {
@@ -82,10 +94,7 @@ namespace FENLERIO.Tests
         [Fact]
         public void ContinuousReadsFollowOnWithoutGap()
         {
-            var task = new FENLERIOAITask("localhost");
-            task.AddChannel(0, -10, 10);
-            task.SampleRate = 1000;
-            task.Mode = AIMode.Continuous;
+            var task = ContinuousTask();
             var first = new double[300, 1];
             var second = new double[300, 1];
 
@@ -105,10 +114,7 @@ namespace FENLERIO.Tests
         [Fact]
         public void ContinuousBufferWrapsAndReportsOverflow()
         {
-            var task = new FENLERIOAITask("localhost");
-            task.AddChannel(0, -10, 10);
-            task.SampleRate = 1000;
-            task.Mode = AIMode.Continuous;
+            var task = ContinuousTask();
             var block = new double[200, 1];
 
             task.BufLenInSamples = 100;
@@ -204,10 +210,7 @@ namespace FENLERIO.Tests
         [Fact]
         public void TriggersSetWhereTheRunBegins()
         {
-            var task = new FENLERIOAITask("localhost");
-            task.AddChannel(0, -10, 10);
-            task.SampleRate = 1000;
-            task.Mode = AIMode.Continuous;
+            var task = ContinuousTask();
             task.Trigger.Type = AITriggerType.Analog;
             task.Trigger.Analog.Level = 0.1;
 
@@ -236,9 +239,7 @@ namespace FENLERIO.Tests
         [Fact]
         public void DigitalTriggerHoldsItsLineWhileRunning()
         {
-            var task = new FENLERIOAITask("localhost");
-            task.AddChannel(0, -10, 10);
-            task.Mode = AIMode.Continuous;
+            var task = ContinuousTask();
             task.Trigger.Type = AITriggerType.Digital;
             task.Trigger.Digital.Source = AIDigitalTriggerSource.DIO1;
             var output = new FENLERIODOTask("localhost");
@@ -254,9 +255,7 @@ namespace FENLERIO.Tests
         [Fact]
         public void WaitUntilDoneReturnsWhenAnotherThreadStops()
         {
-            var task = new FENLERIOAITask("localhost");
-            task.AddChannel(0, -10, 10);
-            task.Mode = AIMode.Continuous;
+            var task = ContinuousTask();
             task.Start();
 
             bool done = false;
