@@ -257,6 +257,10 @@ namespace FENLERIO.Tests
         {
             var task = ContinuousTask();
             task.Start();
+            task.Stop();
+            // The first run's end must not end a wait on the second.
+            task.Start();
+            Assert.False(task.WaitUntilDone(100));
 
             bool done = false;
             var waiter = new Thread(() => done = task.WaitUntilDone(-1));
