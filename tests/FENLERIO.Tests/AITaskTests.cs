@@ -128,8 +128,10 @@ namespace FENLERIO.Tests
                 task.ReadData(ref block, 5000);
                 Assert.Equal(Signal.Volts(0, read * 200 + 150, 1000), block[150, 0], 5);
             }
-            Assert.Equal((int)JYDriverExceptionPublic.TimeOut, Code(() => task.ReadData(ref block, 1)));
-            Thread.Sleep(1000);
+            // 600 samples never gather in whole blocks of 256, so the read can only time out.
+            var whole = new double[600, 1];
+            Assert.Equal((int)JYDriverExceptionPublic.TimeOut, Code(() => task.ReadData(ref whole, 10)));
+            Thread.Sleep(1500);
             Assert.Equal((int)JYDriverExceptionPublic.BufferOverflow, Code(() => task.ReadData(ref block, 5000)));
             task.Stop();
         }
@@ -140,7 +142,7 @@ namespace FENLERIO.Tests
             string path = Path.GetTempFileName();
             try
             {
-                var task = Recorder(path, 0.5);
+                var task = Recorder(path, 1.0);
                 var preview = new double[50, 1];
                 task.Start();
                 task.GetRecordPreviewData(ref preview, 50, 5000);
@@ -148,7 +150,7 @@ namespace FENLERIO.Tests
                 double length = WaitForRecord(task);
                 task.Stop();
 
-                Assert.True(length >= 0.5);
+                Assert.True(length >= 1.0);
                 for (int n = 0; n < 50; n++)
                 {
                     Assert.Equal(Signal.Volts(0, n, 1000), preview[n, 0], 5);
