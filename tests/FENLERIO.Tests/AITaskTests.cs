@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Xunit;
 
@@ -74,9 +75,15 @@ namespace FENLERIO.Tests
             int[] physical = { 2, 0, 1 };
             double[] span = { 20, 20, 2.5 };
 
+            var unmanaged = new double[300];
+            IntPtr block = Marshal.AllocHGlobal(300 * sizeof(double));
+
             task.ReadData(ref volts, 5000);
             task.ReadRawData(ref raw, 5000);
+            task.ReadData(block, 100, 5000);
             task.Stop();
+            Marshal.Copy(block, unmanaged, 0, 300);
+            Marshal.FreeHGlobal(block);
 
             Assert.Equal(0.75, volts[25, 0], 5);
             Assert.Equal(0.25, volts[25, 1], 5);
@@ -85,8 +92,9 @@ namespace FENLERIO.Tests
                 for (int k = 0; k < 3; k++)
                 {
                     Assert.Equal(Signal.Volts(physical[k], n, 1000), volts[n, k], 5);
-                    // The raw read continues where the scaled one stopped.
+                    // Each read continues where the one before it stopped.
                     Assert.Equal(Signal.Code(physical[k], 100 + n, 1000, span[k]), raw[n, k]);
+                    Assert.Equal(Signal.Volts(physical[k], 200 + n, 1000), unmanaged[n * 3 + k], 5);
                 }
             }
         }
