@@ -85,16 +85,16 @@ namespace FENLERIO.Tests
             Marshal.Copy(block, unmanaged, 0, 300);
             Marshal.FreeHGlobal(block);
 
-            Assert.Equal(0.75, volts[25, 0], 5);
-            Assert.Equal(0.25, volts[25, 1], 5);
+            Assert.Equal(0.75, volts[25, 0], Tolerance);
+            Assert.Equal(0.25, volts[25, 1], Tolerance);
             for (int n = 0; n < 100; n++)
             {
                 for (int k = 0; k < 3; k++)
                 {
-                    Assert.Equal(Signal.Volts(physical[k], n, 1000), volts[n, k], 5);
+                    Assert.Equal(Signal.Volts(physical[k], n, 1000), volts[n, k], Tolerance);
                     // Each read continues where the one before it stopped.
                     Assert.Equal(Signal.Code(physical[k], 100 + n, 1000, span[k]), raw[n, k]);
-                    Assert.Equal(Signal.Volts(physical[k], 200 + n, 1000), unmanaged[n * 3 + k], 5);
+                    Assert.Equal(Signal.Volts(physical[k], 200 + n, 1000), unmanaged[n * 3 + k], Tolerance);
                 }
             }
         }
@@ -114,8 +114,8 @@ namespace FENLERIO.Tests
 
             for (int n = 0; n < 300; n++)
             {
-                Assert.Equal(Signal.Volts(0, n, 1000), first[n, 0], 5);
-                Assert.Equal(Signal.Volts(0, 300 + n, 1000), second[n, 0], 5);
+                Assert.Equal(Signal.Volts(0, n, 1000), first[n, 0], Tolerance);
+                Assert.Equal(Signal.Volts(0, 300 + n, 1000), second[n, 0], Tolerance);
             }
         }
 
@@ -134,7 +134,7 @@ namespace FENLERIO.Tests
             for (int read = 0; read < 6; read++)
             {
                 task.ReadData(ref block, 5000);
-                Assert.Equal(Signal.Volts(0, read * 200 + 150, 1000), block[150, 0], 5);
+                Assert.Equal(Signal.Volts(0, read * 200 + 150, 1000), block[150, 0], Tolerance);
             }
             // 600 samples never gather in whole blocks of 256, so the read can only time out.
             var whole = new double[600, 1];
@@ -161,7 +161,7 @@ namespace FENLERIO.Tests
                 Assert.True(length >= 1.0);
                 for (int n = 0; n < 50; n++)
                 {
-                    Assert.Equal(Signal.Volts(0, n, 1000), preview[n, 0], 5);
+                    Assert.Equal(Signal.Volts(0, n, 1000), preview[n, 0], Tolerance);
                 }
                 int[] codes = ReadCodes(path);
                 Assert.Equal((int)Math.Round(length * 1000), codes.Length);
@@ -234,7 +234,7 @@ namespace FENLERIO.Tests
             Assert.True(falling[1] < falling[0]);
 
             task.Trigger.Type = AITriggerType.Immediate;
-            Assert.Equal(0, FirstTwo(task)[0], 5);
+            Assert.Equal(0, FirstTwo(task)[0], Tolerance);
         }
 
         private static double[] FirstTwo(FENLERIOAITask task)
