@@ -114,13 +114,14 @@ namespace FENLERIO
             {
                 cs.Add(channel.PortNum);
             }
-            // The ports are reserved before the buffer check, so a short buffer throws while they
-            // are still reserved.
+            // The ports are reserved before the buffer check, so a short buffer releases them
+            // before it throws.
             this._deviceHandle.ReserveCfgDI(this, cs.ToArray());
             var i = 0;
             if (buf.Length < this.Channels.Count)
             { //缓冲区长度有问题
                 JYLog.Print(JYLogLevel.ERROR, "User buffer error...port count={0}, user buffer length={1}", this.Channels.Count, buf.Length);
+                this._deviceHandle.UnReserveDI(this, cs.ToArray());
                 throw new JYDriverException(JYDriverExceptionPublic.DIBitLenError, "用户缓冲区不足,缓冲区的长度小于通道位号的长度。");
             }
             foreach (DIChannel channel in this.Channels)
@@ -131,8 +132,8 @@ namespace FENLERIO
                 if (res != 0)
                 {
                     JYLog.Print("MCM_DI_ReadPort failed! Error code={0}", res);
-                    // A failed native read throws before UnReserveDI, leaving the reservation in
-                    // place.
+                    // A failed native read releases the ports before it throws.
+                    this._deviceHandle.UnReserveDI(this, cs.ToArray());
                     throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误({0})。", res);
                 }
                 // Only a raw value of exactly 1 reads as true; any other nonzero value gives

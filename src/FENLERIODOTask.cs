@@ -109,12 +109,13 @@ namespace FENLERIO
                 cs.Add(channel.PortNum);
             }
             // Reservation goes through the DI reserve call with this task as owner, and happens
-            // before the buffer length check.
+            // before the buffer length check, so a short buffer releases it before it throws.
             this._deviceHandle.ReserveCfgDI(this, cs.ToArray());
             var i = 0;
             if (buf.Length < this.Channels.Count)
             { //缓冲区长度有问题
                 JYLog.Print(JYLogLevel.ERROR, "User buffer error...port count={0}, user buffer length={1}", this.Channels.Count, buf.Length);
+                this._deviceHandle.UnReserveDI(this, cs.ToArray());
                 // A short buffer is reported with the DI bit-length code.
                 throw new JYDriverException(JYDriverExceptionPublic.DIBitLenError, "用户缓冲区不足,缓冲区的长度小于通道位号的长度。");
             }
@@ -127,8 +128,9 @@ namespace FENLERIO
                 if (res != 0)
                 {
                     JYLog.Print("MCM_DO_WritePort failed! Error code={0}", res);
-                    // A failed write throws before UnReserveDI, so the ports stay reserved and
-                    // earlier ports keep their new values.
+                    // A failed write releases the ports before it throws; earlier ports keep their
+                    // new values.
+                    _deviceHandle.UnReserveDI(this, cs.ToArray());
                     throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误({0})。", res);
                 }
             }
