@@ -1166,6 +1166,9 @@ namespace FENLERIO
                 }
                 JYLog.Print(JYLogLevel.DEBUG, "WriteDataFile Thread Exit OK...");
             }
+            // The acquisition thread ends once it sees TaskDone. It is joined first, as it may be
+            // copying from the read buffer that is cleared and freed below.
+            this._thdAcquireData.Join();
             JYLog.Print("Acquire Thread Exit OK...");
             if (this._devHandle == null)
                 return;
@@ -1209,8 +1212,20 @@ namespace FENLERIO
             while (!TaskDone)
             {
                 int fetchCount;
-                // A return of 0 means no half is ready yet. The loop sleeps 1 ms and polls again.
-                if ((fetchCount = FetchBuffer(ref fetchedBuffer, out threadStopped)) > 0)
+                try
+                {
+                    // A return of 0 means no half is ready yet. The loop sleeps 1 ms and polls again.
+                    fetchCount = FetchBuffer(ref fetchedBuffer, out threadStopped);
+                }
+                catch (JYDriverException)
+                {
+                    // FetchBuffer has queued the driver's error for the caller. The task stops as
+                    // on any other error in this thread, instead of the exception ending the process.
+                    throwOneTimeException.BeginInvoke(null, null);
+                    TaskDone = true;
+                    break;
+                }
+                if (fetchCount > 0)
                 {
                     try
                     {

@@ -100,6 +100,25 @@ namespace FENLERIO.Tests
         }
 
         [Fact]
+        public void DeviceDroppingOutEndsTheTaskWithTheDriversError()
+        {
+            var task = new FENLERIOAITask("sim-mcm204-2");
+            task.AddChannel(0, -10, 10);
+            task.SampleRate = 1000;
+            task.SamplesToAcquire = 2000;
+            Exception error = null;
+            var waiter = new Thread(() => error = Record.Exception(() => task.WaitUntilDone(10000))) { IsBackground = true };
+
+            task.Start();
+            waiter.Start();
+            Thread.Sleep(100);
+            Dropout.During("sim-mcm204-2", () => Assert.True(waiter.Join(5000)));
+            task.Stop();
+            // The stand-in's code for a card that is not registered.
+            Assert.Equal(-4, Assert.IsType<JYDriverException>(error).ErrorCode);
+        }
+
+        [Fact]
         public void ContinuousReadsFollowOnWithoutGap()
         {
             var task = ContinuousTask();
