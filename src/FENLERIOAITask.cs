@@ -358,6 +358,9 @@ namespace FENLERIO
             IntPtr pTmp = Marshal.AllocHGlobal(samplesPerChannel * Channels.Count * RawTypeSize);
             try
             {
+                // Zeroed, as the arrays of the other overloads are, so the rows that a read ending
+                // with the task leaves unfilled scale to 0 instead of whatever the block held.
+                Marshal.Copy(new int[samplesPerChannel * Channels.Count], 0, pTmp, samplesPerChannel * Channels.Count);
                 this.ReadRawData(pTmp, samplesPerChannel, timeout);
                 ScaleRawData(pTmp, buf, samplesPerChannel);
             }

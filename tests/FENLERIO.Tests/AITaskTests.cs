@@ -97,6 +97,17 @@ namespace FENLERIO.Tests
                     Assert.Equal(Signal.Volts(physical[k], 200 + n, 1000), unmanaged[n * 3 + k], Tolerance);
                 }
             }
+
+            // A read past the end of a run gives the 512 rows of its one block, and zeros after
+            // them, as the managed overloads do.
+            var past = new double[600 * 3];
+            block = Marshal.AllocHGlobal(past.Length * sizeof(double));
+            task.ReadData(block, 600, 5000);
+            task.Stop();
+            Marshal.Copy(block, past, 0, past.Length);
+            Marshal.FreeHGlobal(block);
+            Assert.Equal(Signal.Volts(2, 511, 1000), past[511 * 3], Tolerance);
+            Assert.All(past.Skip(512 * 3), v => Assert.Equal(0, v));
         }
 
         [Fact]
