@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace FENLERIO
@@ -143,10 +144,11 @@ namespace FENLERIO
         /// 静态对象记录对象实例列表，该列表存储当前进程内创的FENLERIODevice实例，为防止重复打开和关闭硬件。
         /// </summary>
         private static List<FENLERIODevice> _listThisInst;
+        [MethodImpl(MethodImplOptions.Synchronized)]
         internal static FENLERIODevice GetInstance(string hostNameOrAddress)
         {
-            // The shared list is created lazily without a lock, so the first calls to GetInstance
-            // from different threads can race.
+            // Synchronized on the type, so calls from different threads neither race on the lazily
+            // created list nor register the same card twice.
             if (_listThisInst == null)
             {
                 _listThisInst = new List<FENLERIODevice>(10);
@@ -239,10 +241,9 @@ namespace FENLERIO
                 result = MCM204Import.MCM_AI_AsyncClear((ushort)_cardID, out vals);
                 if (result < 0)
                 {
+                    // Only logged: this runs in the finalizer, where a throw would end the process,
+                    // and the card is still released below.
                     JYLog.Print(JYLogLevel.ERROR, "UD_AI_AsyncClear Failed! Error Code:{0}", result);
-                    // This throws from inside the finalizer when the clear fails, and the card is
-                    // then not released.
-                    throw new JYDriverException(result);
                 }
             }
 
