@@ -1415,8 +1415,20 @@ namespace FENLERIO
             // 停止硬件。
             if (Record.Mode == RecordMode.FiniteLength)
             {
-                // 使用BeginInvoke避免造成死锁
-                new Action(Stop).BeginInvoke(null, null);
+                // 使用BeginInvoke避免造成死锁. An exception from this Stop, which reports this
+                // thread's own errors, is kept for the caller as in ThdAcquireData, not lost with
+                // the invoke.
+                new Action(() =>
+                {
+                    try
+                    {
+                        this.Stop();
+                    }
+                    catch (Exception e)
+                    {
+                        this._threadException.AppendThreadException(new JYDriverException("Inner Exception", e));
+                    }
+                }).BeginInvoke(null, null);
             }
 
             // 写剩余数据。
@@ -1482,6 +1494,8 @@ namespace FENLERIO
             catch (Exception e)
             {
                 JYLog.Print(e.Message);
+                // A failed close can lose data still buffered, so it is reported like a failed write.
+                _threadException.AppendThreadException(new JYDriverException("Inner Exception", e));
             }
         }
 

@@ -213,6 +213,24 @@ namespace FENLERIO.Tests
             }
         }
 
+        [Fact]
+        public void RecordReportsAFileThatCannotBeClosed()
+        {
+            // The file takes every write into its buffer, and fails the flush when it is closed.
+            var task = Recorder("/dev/full", 0.5);
+            task.Start();
+            var error = Record.Exception(() =>
+            {
+                for (int i = 0; i < 300; i++)
+                {
+                    task.GetRecordStatus(out double length, out bool done);
+                    Thread.Sleep(10);
+                }
+            });
+            task.Stop();
+            Assert.Equal((int)JYDriverExceptionPublic.InterError, Assert.IsType<JYDriverException>(error).ErrorCode);
+        }
+
         private static FENLERIOAITask Recorder(string path, double seconds)
         {
             var task = new FENLERIOAITask("localhost");
