@@ -167,7 +167,9 @@ namespace FENLERIO
 
                 // 因为是硬件双缓存，所以buflen是之前设置的，_dataCount一直在++（每100ms++一次）大于该值；然后
                 // 本函数设置一个新的采样率则_sample变化；若该值还是以前的数值则会出现错误
-                this._bufLenInSamples = (int)(this._adjustedSampleRate * 20);
+                // A length set by the user is kept; ConfigContAcq checks it against the new rate.
+                if (!this._bufferLenSetByUser)
+                    this._bufLenInSamples = (int)(this._adjustedSampleRate * 20);
              
             }
         }
@@ -889,10 +891,10 @@ namespace FENLERIO
             _finiteRetriggerFetchSamples = 0;
             _threadException.ClearThreadExceptions();
             AIConfig();
-            this.ConfigContAcq();
 
             try
             {
+                this.ConfigContAcq();
                 if (Mode == AIMode.Record)
                 {
                     _recordCount = 0;
@@ -905,6 +907,9 @@ namespace FENLERIO
                         new CircularBufferEx<int>(Math.Max(_recordBlockSize, (int) _adjustedSampleRate*Channels.Count));
        
                     CreateRecordFile();
+                    // The mutex of the run before is disposed rather than left to the finalizer.
+                    if (this._previewBufferLock != null)
+                        this._previewBufferLock.Dispose();
                     this._previewBufferLock = new Mutex();
                     this._thdWriteDataFile = new Thread(this.ThdWriteDataFile);
                     // The conversion buffer is four times the preview ring, so any preview dequeue
@@ -917,7 +922,7 @@ namespace FENLERIO
 
                 // This call arms the hardware. AIReserved, TaskDone and _aiStarted are set only
                 // after it succeeds, so a failure leaves the task stopped, and the catch block
-                // frees the buffer and closes the record file.
+                // frees the buffer, closes the record file and releases the trigger line.
                 status = MCM204Import.MCM_AI_ContReadMultiChannels(_devHandle.CardID
                     ,(ushort)this.Channels.Count, this.GetChannelArray(), this.GetRangeArray(),
                     this._AIReadbuffer_alignment, requestBufferSize, this._adjustedSampleRate, 0);
@@ -940,6 +945,10 @@ namespace FENLERIO
             {
                 ReleaseBuffer();
                 CloseRecordFile();
+                if (Trigger.Type == AITriggerType.Digital)
+                {
+                    _devHandle.UnReserveDI(this, new int[] { (int)Trigger.Digital.Source - (int)(AITriCfgSource.DIN0) });
+                }
                 throw;
             }
         }
