@@ -221,7 +221,7 @@ namespace FENLERIO.Tests
             task.Start();
             var error = Record.Exception(() =>
             {
-                for (int i = 0; i < 300; i++)
+                for (int i = 0; i < 500; i++)
                 {
                     task.GetRecordStatus(out double length, out bool done);
                     Thread.Sleep(10);
