@@ -1,7 +1,5 @@
 using System;
-using System.CodeDom;
 using System.Collections.Generic;
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -16,7 +14,6 @@ namespace FENLERIO
     public sealed class FENLERIOAITask
     {
         private readonly FENLERIODevice _devHandle;
-        private const double _doubleBufferLength = 0.1;
         /// <summary>
         /// 缓冲区的设置长度以秒为单位。
         /// </summary>
@@ -1037,7 +1034,7 @@ namespace FENLERIO
                     // example, 1000 Hz * 0.1 * 2 = 200, which is rounded up to 256 when the block
                     // size is 256. A rate that truncates to 0 is forced to 1 so the rounding loop
                     // has something to round.
-                    TestBlockSize = (uint) (this._adjustedSampleRate*_doubleBufferLength*2);
+                    TestBlockSize = (uint) (this._adjustedSampleRate*_doubleBufferLengthInSecond*2);
                     TestBlockSize = TestBlockSize == 0?1:TestBlockSize;
                     var FiniteNearest2Block = GetNearestOfMBlocksize(TestBlockSize, blockSize);
                     // 因为有的时候采样点数不是2kb的整数倍，如果使用采样点数作为硬件双缓存的设置参数会出现无法设置双缓冲模式的
@@ -1061,7 +1058,7 @@ namespace FENLERIO
                 case AIMode.Continuous:
                 case AIMode.Record:
 
-                    TestBlockSize = (uint)(this._adjustedSampleRate * _doubleBufferLength * 2);
+                    TestBlockSize = (uint)(this._adjustedSampleRate * _doubleBufferLengthInSecond * 2);
                     TestBlockSize = TestBlockSize == 0 ? 1 : TestBlockSize;
                     _AIDoubleBuffSize = GetNearestOfMBlocksize(TestBlockSize, blockSize);
                     _enableAIDbfMode = true;
