@@ -225,16 +225,16 @@ namespace FENLERIO
                 Channels.Clear();
                 for (int i = 0; i < _devHandle.SEChannelCount; i++)
                 {
-                    AIChannel AddChannel = new AIChannel(i, rangeLow, rangeHigh, coupling, enableIEPE);
-                    Channels.Add(AddChannel);
+                    AIChannel channel = new AIChannel(i, rangeLow, rangeHigh, coupling, enableIEPE);
+                    Channels.Add(channel);
                 }
             }
 
             else
             {
                 CheckChannelId(chnId);
-                AIChannel AddChannel = new AIChannel(chnId, rangeLow, rangeHigh, coupling, enableIEPE);
-                Channels.Add(AddChannel);
+                AIChannel channel = new AIChannel(chnId, rangeLow, rangeHigh, coupling, enableIEPE);
+                Channels.Add(channel);
             }
         }
 
@@ -255,8 +255,8 @@ namespace FENLERIO
             foreach (var chnId in chnsId)
             {
                 CheckChannelId(chnId);
-                AIChannel AddChannel = new AIChannel(chnId, rangeLow, rangeHigh, coupling, enableIEPE);
-                Channels.Add(AddChannel);
+                AIChannel channel = new AIChannel(chnId, rangeLow, rangeHigh, coupling, enableIEPE);
+                Channels.Add(channel);
             }
         }
 
@@ -278,8 +278,8 @@ namespace FENLERIO
                 GetValidRange(ref rangeLow[i], ref rangeHigh[i]);
 
                 CheckChannelId(chnsId[i]);
-                AIChannel AddChannel = new AIChannel(chnsId[i], rangeLow[i], rangeHigh[i], coupling, enableIEPE);
-                Channels.Add(AddChannel);
+                AIChannel channel = new AIChannel(chnsId[i], rangeLow[i], rangeHigh[i], coupling, enableIEPE);
+                Channels.Add(channel);
             }
         }
 
@@ -1182,12 +1182,12 @@ namespace FENLERIO
             if (this._devHandle == null)
                 return;
             uint returnCount;
-            int steatus = MCM204Import.MCM_AI_AsyncClear(_devHandle.CardID, out returnCount);
+            int status = MCM204Import.MCM_AI_AsyncClear(_devHandle.CardID, out returnCount);
 
             // The unmanaged read buffer is freed only after AsyncClear has stopped the hardware
             // from using it.
             this.ReleaseBuffer();
-            DriverUtil.CheckApiResultAndPrintLog("UD_AI_AsyncClear", steatus, JYLogLevel.ERROR);
+            DriverUtil.CheckApiResultAndPrintLog("UD_AI_AsyncClear", status, JYLogLevel.ERROR);
             JYLog.Print(JYLogLevel.DEBUG, "UD_AI_AsyncClear OK...");
             _threadException.ReportThreadExceptions();
         }
@@ -1206,7 +1206,7 @@ namespace FENLERIO
             fetchedBuffer = new int[_AIDoubleBuffSize*Channels.Count];
 
             bool threadStopped = false;
-            Action throwOneTimeException = () =>
+            Action stopAndKeepException = () =>
             {
                 try
                 {
@@ -1230,7 +1230,7 @@ namespace FENLERIO
                 {
                     // FetchBuffer has queued the driver's error for the caller. The task stops as
                     // on any other error in this thread, instead of the exception ending the process.
-                    throwOneTimeException.BeginInvoke(null, null);
+                    stopAndKeepException.BeginInvoke(null, null);
                     TaskDone = true;
                     break;
                 }
@@ -1252,7 +1252,7 @@ namespace FENLERIO
 
                         // Stop runs asynchronously on the thread pool. Calling it here would have
                         // this thread stop itself while Stop's state changes are in flight.
-                        throwOneTimeException.BeginInvoke(null,null);
+                        stopAndKeepException.BeginInvoke(null,null);
                         TaskDone = true;
                     }
 
@@ -1262,7 +1262,7 @@ namespace FENLERIO
                         {
                             JYLog.Print(JYLogLevel.DEBUG, "Finite Task Done. stopped = {0}", threadStopped);
                             // 使用BeginInvoke避免造成死锁
-                            throwOneTimeException.BeginInvoke(null, null);
+                            stopAndKeepException.BeginInvoke(null, null);
                             TaskDone = true;
                         }
                         else if (this._samplesFetchedPerChannel>=SamplesToAcquire)
@@ -1270,7 +1270,7 @@ namespace FENLERIO
                             JYLog.Print(JYLogLevel.DEBUG, "Finite Task Done.");
 
                             // 使用BeginInvoke避免造成死锁
-                            throwOneTimeException.BeginInvoke(null, null);
+                            stopAndKeepException.BeginInvoke(null, null);
 
                             TaskDone = true;
                         }

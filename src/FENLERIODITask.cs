@@ -47,10 +47,10 @@ namespace FENLERIO
                 for (int i = 0; i < pn.Length; ++i)
                 {
                     int p = pn[i];
-                    var isFindIndex = this.Channels.FindIndex(t => t.PortNum == p);
-                    if (isFindIndex >= 0)
+                    var index = this.Channels.FindIndex(t => t.PortNum == p);
+                    if (index >= 0)
                     { //找到
-                        this.Channels.RemoveAt(isFindIndex);
+                        this.Channels.RemoveAt(index);
                     }
                     Int32[] bit = { 0 };
                     this.Channels.Add(new DIChannel(p, bit));
@@ -64,8 +64,8 @@ namespace FENLERIO
                 for (int i = 0; i < pn.Length; ++i)
                 {
                     int p = pn[i];
-                    var isFindIndex = this.Channels.FindIndex(t => t.PortNum == p);
-                    if (isFindIndex < 0)
+                    var index = this.Channels.FindIndex(t => t.PortNum == p);
+                    if (index < 0)
                     { //没找到
                         DIChannel channel = new DIChannel(p, new Int32[] { 0 });
                         this.Channels.Add(channel);
@@ -88,11 +88,11 @@ namespace FENLERIO
                 {
                     int p = pn[i];
                     // Only the first match is removed per entry; ports not present are ignored.
-                    var isFindIndex = this.Channels.FindIndex(t => t.PortNum == p);
+                    var index = this.Channels.FindIndex(t => t.PortNum == p);
 
-                    if (isFindIndex >= 0)
+                    if (index >= 0)
                     {
-                        this.Channels.RemoveAt(isFindIndex);
+                        this.Channels.RemoveAt(index);
                     }
                 }
             }
@@ -109,19 +109,19 @@ namespace FENLERIO
                 JYLog.Print("当前没有添加DI通道");
                 throw new JYDriverException(JYDriverExceptionPublic.IncorrectCallOrder, "没有添加DI通道");
             }
-            var cs = new List<Int32>();
+            var ports = new List<Int32>();
             foreach (DIChannel channel in this.Channels)
             {
-                cs.Add(channel.PortNum);
+                ports.Add(channel.PortNum);
             }
             // The ports are reserved before the buffer check, so a short buffer releases them
             // before it throws.
-            this._deviceHandle.ReserveCfgDI(this, cs.ToArray());
+            this._deviceHandle.ReserveCfgDI(this, ports.ToArray());
             var i = 0;
             if (buf.Length < this.Channels.Count)
             { //缓冲区长度有问题
                 JYLog.Print(JYLogLevel.ERROR, "User buffer error...port count={0}, user buffer length={1}", this.Channels.Count, buf.Length);
-                this._deviceHandle.UnReserveDI(this, cs.ToArray());
+                this._deviceHandle.UnReserveDI(this, ports.ToArray());
                 throw new JYDriverException(JYDriverExceptionPublic.DIBitLenError, "用户缓冲区不足,缓冲区的长度小于通道位号的长度。");
             }
             foreach (DIChannel channel in this.Channels)
@@ -133,14 +133,14 @@ namespace FENLERIO
                 {
                     JYLog.Print("MCM_DI_ReadPort failed! Error code={0}", res);
                     // A failed native read releases the ports before it throws.
-                    this._deviceHandle.UnReserveDI(this, cs.ToArray());
+                    this._deviceHandle.UnReserveDI(this, ports.ToArray());
                     throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误({0})。", res);
                 }
                 // Only a raw value of exactly 1 reads as true; any other nonzero value gives
                 // false.
                 buf[i++] = ((out_data == 1) ? true : false);
             }
-            this._deviceHandle.UnReserveDI(this, cs.ToArray());
+            this._deviceHandle.UnReserveDI(this, ports.ToArray());
         }
     }
 }

@@ -44,10 +44,10 @@ namespace FENLERIO
                 for (int i = 0; i < pn.Length; ++i)
                 {
                     int p = pn[i];
-                    var isFindIndex = this.Channels.FindIndex(t => t.PortNum == p);
-                    if (isFindIndex >= 0)
+                    var index = this.Channels.FindIndex(t => t.PortNum == p);
+                    if (index >= 0)
                     { //找到
-                        this.Channels.RemoveAt(isFindIndex);
+                        this.Channels.RemoveAt(index);
                     }
                     Int32[] bit = { 0 };
                     this.Channels.Add(new DOChannel(p, bit));
@@ -60,8 +60,8 @@ namespace FENLERIO
                 for (int i = 0; i < pn.Length; ++i)
                 {
                     int p = pn[i];
-                    var isFindIndex = this.Channels.FindIndex(t => t.PortNum == p);
-                    if (isFindIndex < 0)
+                    var index = this.Channels.FindIndex(t => t.PortNum == p);
+                    if (index < 0)
                     { //没找到
                         DOChannel channel = new DOChannel(p, new Int32[] { 0 });
                         this.Channels.Add(channel);
@@ -83,11 +83,11 @@ namespace FENLERIO
                 for (int i = 0; i < pn.Length; ++i)
                 {
                     int p = pn[i];
-                    var isFindIndex = Channels.FindIndex(t => t.PortNum == p);
+                    var index = Channels.FindIndex(t => t.PortNum == p);
 
-                    if (isFindIndex >= 0)
+                    if (index >= 0)
                     {
-                        Channels.RemoveAt(isFindIndex);
+                        Channels.RemoveAt(index);
                     }
                 }
             }
@@ -103,19 +103,19 @@ namespace FENLERIO
                 JYLog.Print("当前没有添加DO通道");
                 throw new JYDriverException(JYDriverExceptionPublic.IncorrectCallOrder, "没有添加DO通道");
             }
-            var cs = new List<Int32>();
+            var ports = new List<Int32>();
             foreach (DOChannel channel in this.Channels)
             {
-                cs.Add(channel.PortNum);
+                ports.Add(channel.PortNum);
             }
             // Reservation goes through the DI reserve call with this task as owner, and happens
             // before the buffer length check, so a short buffer releases it before it throws.
-            this._deviceHandle.ReserveCfgDI(this, cs.ToArray());
+            this._deviceHandle.ReserveCfgDI(this, ports.ToArray());
             var i = 0;
             if (buf.Length < this.Channels.Count)
             { //缓冲区长度有问题
                 JYLog.Print(JYLogLevel.ERROR, "User buffer error...port count={0}, user buffer length={1}", this.Channels.Count, buf.Length);
-                this._deviceHandle.UnReserveDI(this, cs.ToArray());
+                this._deviceHandle.UnReserveDI(this, ports.ToArray());
                 // A short buffer is reported with the DI bit-length code.
                 throw new JYDriverException(JYDriverExceptionPublic.DIBitLenError, "用户缓冲区不足,缓冲区的长度小于通道位号的长度。");
             }
@@ -130,11 +130,11 @@ namespace FENLERIO
                     JYLog.Print("MCM_DO_WritePort failed! Error code={0}", res);
                     // A failed write releases the ports before it throws; earlier ports keep their
                     // new values.
-                    _deviceHandle.UnReserveDI(this, cs.ToArray());
+                    _deviceHandle.UnReserveDI(this, ports.ToArray());
                     throw new JYDriverException(JYDriverExceptionPublic.InterError, "内部错误({0})。", res);
                 }
             }
-            _deviceHandle.UnReserveDI(this, cs.ToArray());
+            _deviceHandle.UnReserveDI(this, ports.ToArray());
         }
     }
 }

@@ -12,7 +12,7 @@ namespace FENLERIO
 
         #region 常量定义
         internal const uint AIDoubleBufferBlockSize = 256;
-        internal const uint AISingleBuferBlockSize = 512;
+        internal const uint AISingleBufferBlockSize = 512;
         internal const int MinSampleRateSingleChannel = 1000;
 
         #endregion
