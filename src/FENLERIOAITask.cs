@@ -922,7 +922,7 @@ namespace FENLERIO
                 // frees the buffer, closes the record file and releases the trigger line.
                 status = MCM204Import.MCM_AI_ContReadMultiChannels(_devHandle.CardID
                     ,(ushort)this.Channels.Count, this.GetChannelArray(), this.GetRangeArray(),
-                    this._AIReadbuffer_alignment, requestBufferSize, this._adjustedSampleRate, 0);
+                    this._AIReadbuffer_alignment, requestBufferSize, this._adjustedSampleRate, MCM204Import.ASYNCH_OP);
                 DriverUtil.CheckApiResultAndPrintLog("MCM_AI_ContReadMultiChannels", status, JYLogLevel.ERROR);
                 _devHandle.AIReserved = true;
                 JYLog.Print(JYLogLevel.DEBUG, "AI Started OK!");
@@ -958,9 +958,9 @@ namespace FENLERIO
             foreach (var channel in Channels)
             {
                 int id = (int)channel.ChannelID;
-                channels[id] |= 0;
+                channels[id] |= MCM204Import.MCM_AI_PseudoDifferential;
                 channels[id] |= (ushort) channel.Coupling;
-                channels[id] |= (ushort) (channel.EnableIEPE ? (1 << 8) : 0);
+                channels[id] |= channel.EnableIEPE ? MCM204Import.MCM_AI_EnableIEPE : MCM204Import.MCM_AI_DisableIEPE;
             }
 
             short status = MCM204Import.MCM_AI_204_Chan_Config(_devHandle.CardID, channels[0], channels[1], channels[2], channels[3]);
@@ -1026,7 +1026,7 @@ namespace FENLERIO
 
             uint TestBlockSize;
             // Block（256或512）的整数倍
-            uint blockSize = (uint) (_enableAIDbfMode ? 256 : 512);
+            uint blockSize = _enableAIDbfMode ? FENLERIODevice.AIDoubleBufferBlockSize : FENLERIODevice.AISingleBufferBlockSize;
             switch (Mode)
             {
                 case AIMode.Finite:
@@ -1555,11 +1555,11 @@ namespace FENLERIO
             {
                 rangeLow = -1.25;
                 rangeHigh = 1.25;
-                return 0X4;
+                return MCM204Import.AD_B_1_25_V;
             }
             rangeLow = -10;
             rangeHigh = 10;
-            return   0x1;
+            return MCM204Import.AD_B_10_V;
         }
 
         private void GetValidRange(ref double rangeLow, ref double rangeHigh)
@@ -1603,9 +1603,9 @@ namespace FENLERIO
             // example, 3000 becomes 4000, 500 becomes 1000, and anything above 64000 becomes
             // 128000. Values at or below 0, or above the device maximum, throw an exception before
             // this step.
-            if (sampleRate <= 1000)
+            if (sampleRate <= FENLERIODevice.MinSampleRateSingleChannel)
             {
-                sampleRate = 1000;
+                sampleRate = FENLERIODevice.MinSampleRateSingleChannel;
             }
             else if (sampleRate <= 2000)
             {
@@ -1633,7 +1633,7 @@ namespace FENLERIO
             }
             else
             {
-                sampleRate = 128000;
+                sampleRate = _devHandle.MaxSampleRateSingleChannel;
             }
 
             return sampleRate;
@@ -1655,7 +1655,7 @@ namespace FENLERIO
                 ushort curRange = scaleRange[i];
                 switch (curRange)
                 {
-                    case 0x0001:
+                    case MCM204Import.AD_B_10_V:
                         for (int j = 0; j < nsampling; j++)
                         {
                             // The scaling is the same as in the pointer overload: raw << 8 / 2^32
@@ -1664,7 +1664,7 @@ namespace FENLERIO
                             scaledData[j * nchnOfRaw + i] = ((rawData[j, i] << 8) / 4294967296.0) * 20;
                         }
                         break;
-                    case 0x0004:
+                    case MCM204Import.AD_B_1_25_V:
                         for (int j = 0; j < nsampling; j++)
                         {
                             scaledData[j * nchnOfRaw + i] = ((rawData[j, i] << 8) / 4294967296.0) * (2.5);
@@ -1695,7 +1695,7 @@ namespace FENLERIO
             {
                 // Any code other than 1 is treated as the ±1.25 V span. GetVendorRange only ever
                 // returns 1 or 4.
-                tmpRangeFactor = scaleRanges[i] == 1 ? 20 : 2.5;
+                tmpRangeFactor = scaleRanges[i] == MCM204Import.AD_B_10_V ? 20 : 2.5;
 
                 for (int j = 0; j < nsampling; j++)
                 {
@@ -1726,7 +1726,7 @@ namespace FENLERIO
                  ushort curRange = scaleRange[i];
                  switch (curRange)
                  {
-                     case 0x0001:
+                     case MCM204Import.AD_B_10_V:
                          for (int j = 0; j < nsampling; j++)
                          {
 
@@ -1737,7 +1737,7 @@ namespace FENLERIO
                              scaledData[j, i] = (rawData[j, i] << 8) / 4294967296.0 * 20;
                          }
                          break;
-                     case 0x0004:
+                     case MCM204Import.AD_B_1_25_V:
                          for (int j = 0; j < nsampling; j++)
                          {
  

@@ -33,7 +33,7 @@ namespace FENLERIO
             {
                 // Ports outside 0 to 3 are rejected before anything is added, so a bad array
                 // leaves Channels unchanged.
-                if (portNum.Max() > 3 || portNum.Min() < 0)
+                if (portNum.Max() > MCM204Import.DIO_CH_3 || portNum.Min() < MCM204Import.DIO_CH_0)
                 {
                     JYLog.Print(JYLogLevel.ERROR, "Error LineNumber, Min lineNum={0}, Max LineNum={1}", portNum.Min(), portNum.Max());
                     throw new JYDriverException(JYDriverExceptionPublic.LineNumError, "添加的位号索引不正确,索引范围应为0-3。");

@@ -27,7 +27,7 @@ namespace FENLERIO
             int sizeMcmInfo = Marshal.SizeOf(typeof(McmDaqDevice));
             // The scan buffer holds room for 250 device records; the driver writes them
             // contiguously, and the loop below walks them by struct size.
-            IntPtr bufferStart = Marshal.AllocHGlobal(sizeMcmInfo * 250);
+            IntPtr bufferStart = Marshal.AllocHGlobal(sizeMcmInfo * MCM204Import.MAX_MCM_DEVICE);
             IntPtr infoBuffer = bufferStart;
 
             try
