@@ -525,8 +525,7 @@ namespace FENLERIO
                     // writer thread is not blocked.
                     this._localPreviewBuffer.Dequeue(ref _previewDataConvertBuffer, numofSamplesPerChannel * Channels.Count);
                     this._previewBufferLock.ReleaseMutex();
-                    ushort[] ranges = GetRangeArray();
-                    ScaleRawData(_previewDataConvertBuffer, buf, numofSamplesPerChannel, ranges);
+                    ScaleRawData(_previewDataConvertBuffer, buf, numofSamplesPerChannel, GetRangeArray());
                     
                     JYLog.Print(JYLogLevel.DEBUG, "Get Record {0}",numofSamplesPerChannel);
                 }
@@ -915,14 +914,12 @@ namespace FENLERIO
                 }
                 this._thdAcquireData = new Thread(this.ThdAcquireData);
 
-                var requestBufferSize = this._AIDoubleBuffSize;
-
                 // This call arms the hardware. AIReserved, TaskDone and _aiStarted are set only
                 // after it succeeds, so a failure leaves the task stopped, and the catch block
                 // frees the buffer, closes the record file and releases the trigger line.
                 status = MCM204Import.MCM_AI_ContReadMultiChannels(_devHandle.CardID
                     ,(ushort)this.Channels.Count, this.GetChannelArray(), this.GetRangeArray(),
-                    this._AIReadbuffer_alignment, requestBufferSize, this._adjustedSampleRate, MCM204Import.ASYNCH_OP);
+                    this._AIReadbuffer_alignment, this._AIDoubleBuffSize, this._adjustedSampleRate, MCM204Import.ASYNCH_OP);
                 DriverUtil.CheckApiResultAndPrintLog("MCM_AI_ContReadMultiChannels", status, JYLogLevel.ERROR);
                 _devHandle.AIReserved = true;
                 JYLog.Print(JYLogLevel.DEBUG, "AI Started OK!");
@@ -957,7 +954,7 @@ namespace FENLERIO
             ushort[] channels = new ushort[4];
             foreach (var channel in Channels)
             {
-                int id = (int)channel.ChannelID;
+                int id = channel.ChannelID;
                 channels[id] |= MCM204Import.MCM_AI_PseudoDifferential;
                 channels[id] |= (ushort) channel.Coupling;
                 channels[id] |= channel.EnableIEPE ? MCM204Import.MCM_AI_EnableIEPE : MCM204Import.MCM_AI_DisableIEPE;
@@ -1072,7 +1069,7 @@ namespace FENLERIO
             // allocated above ensure the aligned block still fits; for example, a base ending in
             // 0x...08 becomes 0x...10. The hardware calls always receive this aligned pointer, and
             // only _AIReadbuffer is freed.
-            _AIReadbuffer_alignment = new IntPtr(16*(((long) (IntPtr) _AIReadbuffer + 15)/16));
+            _AIReadbuffer_alignment = new IntPtr(16*(((long) _AIReadbuffer + 15)/16));
 
             if (!_enableAIDbfMode)
             {
@@ -1676,18 +1673,13 @@ namespace FENLERIO
 
         unsafe private void ScaleRawData(IntPtr rawData, IntPtr scaledData, int samples)
         {
-            int nsampling = 0;
-
             int nchnOfRaw = Channels.Count;
             if (nchnOfRaw <= 0)
             {
                 return;
             }
 
-            nsampling = samples;
             double tmpRangeFactor = 0;
-
-            double tmpVal = 0;
 
             ushort[] scaleRanges = GetRangeArray();
 
@@ -1697,16 +1689,14 @@ namespace FENLERIO
                 // returns 1 or 4.
                 tmpRangeFactor = scaleRanges[i] == MCM204Import.AD_B_10_V ? 20 : 2.5;
 
-                for (int j = 0; j < nsampling; j++)
+                for (int j = 0; j < samples; j++)
                 {
                     // Shifting left by 8 and dividing by 2^32 treats the raw word as a 24-bit
                     // sample in the low bits, sign-extended through bit 31, giving a fraction in
                     // [-0.5, 0.5). Multiplying by the span (20 for ±10 V, 2.5 for ±1.25 V) yields
                     // volts. For example, 0x400000 << 8 = 0x40000000, which is 0.25 of 2^32, so
                     // 0.25 * 20 = 5.0 V.
-                    tmpVal = ((((int*)rawData + j * nchnOfRaw)[i]) << 8) / 4294967296.0 * tmpRangeFactor;
-
-                    ((double*)scaledData + j * nchnOfRaw)[i] = tmpVal;
+                    ((double*)scaledData + j * nchnOfRaw)[i] = ((((int*)rawData + j * nchnOfRaw)[i]) << 8) / 4294967296.0 * tmpRangeFactor;
                 }
             }
         }

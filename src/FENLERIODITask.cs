@@ -43,27 +43,24 @@ namespace FENLERIO
             {
                 // This branch runs only when portNum is null or empty; a null array fails on
                 // Length here, and an empty one adds nothing.
-                Int32[] pn = portNum;
-                for (int i = 0; i < pn.Length; ++i)
+                for (int i = 0; i < portNum.Length; ++i)
                 {
-                    int p = pn[i];
+                    int p = portNum[i];
                     var index = this.Channels.FindIndex(t => t.PortNum == p);
                     if (index >= 0)
                     { //找到
                         this.Channels.RemoveAt(index);
                     }
-                    Int32[] bit = { 0 };
-                    this.Channels.Add(new DIChannel(p, bit));
+                    this.Channels.Add(new DIChannel(p, new Int32[] { 0 }));
                 }
             }
             else
             {
                 // Ports already present are skipped, so duplicates in the array or repeat calls
                 // never add a second channel.
-                Int32[] pn = portNum;
-                for (int i = 0; i < pn.Length; ++i)
+                for (int i = 0; i < portNum.Length; ++i)
                 {
-                    int p = pn[i];
+                    int p = portNum[i];
                     var index = this.Channels.FindIndex(t => t.PortNum == p);
                     if (index < 0)
                     { //没找到
@@ -83,10 +80,9 @@ namespace FENLERIO
             }
             else
             {
-                Int32[] pn = portNum;
-                for (int i = 0; i < pn.Length; ++i)
+                for (int i = 0; i < portNum.Length; ++i)
                 {
-                    int p = pn[i];
+                    int p = portNum[i];
                     // Only the first match is removed per entry; ports not present are ignored.
                     var index = this.Channels.FindIndex(t => t.PortNum == p);
 
@@ -138,7 +134,7 @@ namespace FENLERIO
                 }
                 // Only a raw value of exactly 1 reads as true; any other nonzero value gives
                 // false.
-                buf[i++] = ((out_data == 1) ? true : false);
+                buf[i++] = out_data == 1;
             }
             this._deviceHandle.UnReserveDI(this, ports.ToArray());
         }

@@ -40,26 +40,23 @@ namespace FENLERIO
             {
                 // Reached only for a null or empty array; null fails on Length and empty adds
                 // nothing.
-                Int32[] pn = portNum;
-                for (int i = 0; i < pn.Length; ++i)
+                for (int i = 0; i < portNum.Length; ++i)
                 {
-                    int p = pn[i];
+                    int p = portNum[i];
                     var index = this.Channels.FindIndex(t => t.PortNum == p);
                     if (index >= 0)
                     { //找到
                         this.Channels.RemoveAt(index);
                     }
-                    Int32[] bit = { 0 };
-                    this.Channels.Add(new DOChannel(p, bit));
+                    this.Channels.Add(new DOChannel(p, new Int32[] { 0 }));
                 }
             }
             else
             {
                 // Existing ports are skipped, so each port appears at most once.
-                Int32[] pn = portNum;
-                for (int i = 0; i < pn.Length; ++i)
+                for (int i = 0; i < portNum.Length; ++i)
                 {
-                    int p = pn[i];
+                    int p = portNum[i];
                     var index = this.Channels.FindIndex(t => t.PortNum == p);
                     if (index < 0)
                     { //没找到
@@ -79,10 +76,9 @@ namespace FENLERIO
             }
             else
             {
-                Int32[] pn = portNum;
-                for (int i = 0; i < pn.Length; ++i)
+                for (int i = 0; i < portNum.Length; ++i)
                 {
-                    int p = pn[i];
+                    int p = portNum[i];
                     var index = Channels.FindIndex(t => t.PortNum == p);
 
                     if (index >= 0)
