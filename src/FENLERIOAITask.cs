@@ -1021,7 +1021,7 @@ namespace FENLERIO
                     I18n.GetLabelValue("InvalidBufferSetting"));
             }
 
-            uint TestBlockSize;
+            uint requestSize;
             // Block（256或512）的整数倍
             uint blockSize = _enableAIDbfMode ? FENLERIODevice.AIDoubleBufferBlockSize : FENLERIODevice.AISingleBufferBlockSize;
             switch (Mode)
@@ -1031,9 +1031,9 @@ namespace FENLERIO
                     // example, 1000 Hz * 0.1 * 2 = 200, which is rounded up to 256 when the block
                     // size is 256. A rate that truncates to 0 is forced to 1 so the rounding loop
                     // has something to round.
-                    TestBlockSize = (uint) (this._adjustedSampleRate*_doubleBufferLengthInSecond*2);
-                    TestBlockSize = TestBlockSize == 0?1:TestBlockSize;
-                    var FiniteNearest2Block = GetNearestOfMBlocksize(TestBlockSize, blockSize);
+                    requestSize = (uint) (this._adjustedSampleRate*_doubleBufferLengthInSecond*2);
+                    requestSize = requestSize == 0?1:requestSize;
+                    var doubleBufferSize = GetNearestOfMBlocksize(requestSize, blockSize);
                     // 因为有的时候采样点数不是2kb的整数倍，如果使用采样点数作为硬件双缓存的设置参数会出现无法设置双缓冲模式的
                     // 错误，解决办法是，证明 无法设置双缓冲后使用非硬件双缓存模式，可稍微加大点数到2kb的整数倍。
                     if (!_enableAIDbfMode)
@@ -1046,7 +1046,7 @@ namespace FENLERIO
                     }
                     else
                     {
-                        _AIDoubleBuffSize = FiniteNearest2Block;
+                        _AIDoubleBuffSize = doubleBufferSize;
                         _enableAIDbfMode = true;
                     }
 
@@ -1055,9 +1055,9 @@ namespace FENLERIO
                 case AIMode.Continuous:
                 case AIMode.Record:
 
-                    TestBlockSize = (uint)(this._adjustedSampleRate * _doubleBufferLengthInSecond * 2);
-                    TestBlockSize = TestBlockSize == 0 ? 1 : TestBlockSize;
-                    _AIDoubleBuffSize = GetNearestOfMBlocksize(TestBlockSize, blockSize);
+                    requestSize = (uint)(this._adjustedSampleRate * _doubleBufferLengthInSecond * 2);
+                    requestSize = requestSize == 0 ? 1 : requestSize;
+                    _AIDoubleBuffSize = GetNearestOfMBlocksize(requestSize, blockSize);
                     _enableAIDbfMode = true;
                     break;
             }
