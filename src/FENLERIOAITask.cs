@@ -1193,6 +1193,22 @@ namespace FENLERIO
         #region private methods
 
         /// <summary>
+        /// Stops the task from a worker thread, through BeginInvoke, and keeps what Stop throws for
+        /// the caller instead of losing it with the invoke.
+        /// </summary>
+        private void StopAndKeepException()
+        {
+            try
+            {
+                this.Stop();
+            }
+            catch (Exception e)
+            {
+                this._threadException.AppendThreadException(new JYDriverException("Inner Exception", e));
+            }
+        }
+
+        /// <summary>
         /// AI 的独立线程（内部方法）。
         /// </summary>
         private void ThdAcquireData()
@@ -1203,17 +1219,7 @@ namespace FENLERIO
             fetchedBuffer = new int[_AIDoubleBuffSize*Channels.Count];
 
             bool threadStopped = false;
-            Action stopAndKeepException = () =>
-            {
-                try
-                {
-                    this.Stop();
-                }
-                catch (Exception e)
-                {
-                    this._threadException.AppendThreadException(new JYDriverException("Inner Exception", e));
-                }
-            };
+            Action stopAndKeepException = StopAndKeepException;
 
             while (!TaskDone)
             {
@@ -1418,20 +1424,9 @@ namespace FENLERIO
             // 停止硬件。
             if (Record.Mode == RecordMode.FiniteLength)
             {
-                // 使用BeginInvoke避免造成死锁. An exception from this Stop, which reports this
-                // thread's own errors, is kept for the caller as in ThdAcquireData, not lost with
-                // the invoke.
-                new Action(() =>
-                {
-                    try
-                    {
-                        this.Stop();
-                    }
-                    catch (Exception e)
-                    {
-                        this._threadException.AppendThreadException(new JYDriverException("Inner Exception", e));
-                    }
-                }).BeginInvoke(null, null);
+                // 使用BeginInvoke避免造成死锁. What this Stop throws, which reports this thread's own
+                // errors, is kept for the caller.
+                new Action(StopAndKeepException).BeginInvoke(null, null);
             }
 
             // 写剩余数据。
